@@ -55,6 +55,7 @@ namespace Agilent.MimeVia.ReferenceControl
             {
                 m_ServiceHost.Abort();
                 m_ServiceHost = null;
+                throw;
             }
         }
 
