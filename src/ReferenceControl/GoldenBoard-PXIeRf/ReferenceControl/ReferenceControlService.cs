@@ -39,10 +39,10 @@ namespace Agilent.MimeVia.ReferenceControl
                 //    [HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\WAS\Parameters] “ConfigurationString”=”UsedFipsAlgorithmPolicy=0” 
                 //    [HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\WAS\Performance] “ConfigurationString”=”UsedFipsAlgorithmPolicy=0” 
                 //      went from  42226ms-25332ms to .567ms 
-                NetNamedPipeBinding httpBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
-                httpBinding.ReceiveTimeout = TimeSpan.MaxValue;
+                NetNamedPipeBinding pipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+                pipeBinding.ReceiveTimeout = TimeSpan.MaxValue;
                 m_ServiceHost.AddServiceEndpoint(
-                   typeof(IReferenceControl), httpBinding, address);
+                   typeof(IReferenceControl), pipeBinding, address);
 
                 // Enable metadata publishing.
                 ServiceMetadataBehavior smb = new ServiceMetadataBehavior();
