@@ -332,8 +332,7 @@ namespace Agilent.MimeVia.ReferenceControl
             {
                 try
                 {
-                    var reference = new Agilent.PXIeRf.Source.Reference(m_referenceSession);
-                    return (reference);
+                    return new Agilent.PXIeRf.Source.Reference(m_referenceSession);
                 }
                 catch
                 {
